@@ -41,8 +41,8 @@ public static class BSPHelpers
     public static Dictionary<string, object?> GenerateBot(
         string type, int chance, string zones, string difficulty,
         string supportType, string sequence, int time,
-        List<Dictionary<string, object?>>? supports, string triggerId,
-        string triggerName, int delay)
+        List<Dictionary<string, object?>>? supports, string triggerId = "",
+        string triggerName = "", int delay = 0)
     {
         // Difficulty is used for both the boss and its escort; the escort amount is passed as a
         // string, for example "1".

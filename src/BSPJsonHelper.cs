@@ -67,7 +67,7 @@ public static class BSPJsonHelper
     /// <summary>
     /// Gets a boolean value from a JsonElement path, case-insensitive.
     /// </summary>
-    public static bool GetBool(JsonElement root, string path, bool defaultValue)
+    public static bool GetBool(JsonElement root, string path, bool defaultValue = false)
     {
         if (!TryGetElement(root, path, out var element))
             return defaultValue;
@@ -84,7 +84,7 @@ public static class BSPJsonHelper
     /// <summary>
     /// Gets an int value from a JsonElement path, case-insensitive.
     /// </summary>
-    public static int GetInt(JsonElement root, string path, int defaultValue)
+    public static int GetInt(JsonElement root, string path, int defaultValue = 0)
     {
         if (!TryGetElement(root, path, out var element))
             return defaultValue;
