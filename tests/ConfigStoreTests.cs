@@ -1,5 +1,5 @@
-using SPTarkov.Server.Core.Helpers;
-using SPTarkov.Server.Core.Models.Utils;
+using Microsoft.Extensions.DependencyInjection;
+using SPTarkov.Server;
 
 namespace BetterSpawnsPlus.Server.Tests;
 
@@ -7,7 +7,8 @@ public class ConfigStoreTests
 {
     private const string SettingsManager = "config/settingsManager.json";
 
-    private static BSPConfigStore CreateStore() => new(new SptLogger<BSPConfigStore>(), new ModHelper());
+    private static BSPConfigStore CreateStore()
+        => new StandInServer(typeof(BSPConfigStore).Assembly).Services.CreateScope().ServiceProvider.GetRequiredService<BSPConfigStore>();
 
     [Fact]
     public void LoadsShippedSettingsAndPresets()

@@ -1,4 +1,8 @@
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using SPTarkov.Server;
+using SPTarkov.Server.Core.Models.Eft.Common;
+using SPTarkov.Server.Core.Servers;
 
 // Tests edit the files beside the mod's dll and read the console, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,4 +48,21 @@ public sealed class ConsoleCapture : IDisposable
     public string Text => _writer.ToString();
 
     public void Dispose() => Console.SetOut(_original);
+}
+
+/// <summary>Starts the stand-in server with the mod, as its program does, and reads its state.</summary>
+public static class TestServer
+{
+    public static async Task<StandInServer> StartAsync()
+    {
+        var server = new StandInServer(typeof(BSPConfigStore).Assembly);
+        await server.StartAsync();
+        return server;
+    }
+
+    public static Dictionary<string, Location> Locations(this StandInServer server)
+        => server.Services.GetRequiredService<DatabaseServer>().GetTables().Locations;
+
+    public static T Config<T>(this StandInServer server)
+        => server.Services.GetRequiredService<ConfigServer>().GetConfig<T>();
 }
