@@ -470,15 +470,18 @@ public class BSPSpawnService
             }
         }
 
-        // Raid timer read back from the live DB; stays 0 if it can't be resolved
+        // Raid timer and max bot cap read back from the live DB and bot config; each stays 0 if it
+        // can't be resolved
         int raidTimer = 0;
         int maxBotCap = 0;
         try
         {
             var variants = BSPConstants.LocationToDbKeys.TryGetValue(location, out var v) ? v : null;
-            // The timer is read from the first DB variant only.
+            // Both are read for the first DB variant only.
             if (variants is { Length: > 0 })
             {
+                var caps = BSPReflection.GetPropertyValue(_configServer.GetConfig<BotConfig>(), "MaxBotCap", "maxBotCap");
+                if (caps is IDictionary capsByMap && capsByMap[variants[0]] is { } cap) maxBotCap = Convert.ToInt32(cap);
                 var locEntry = GetLocationFromLocations(locations, variants[0]);
                 if (locEntry != null)
                 {
@@ -536,7 +539,7 @@ public class BSPSpawnService
 
     // Serialize a generic dictionary value into the JSON writer.
     // Handles typical spawn dict values: string, int, long, double, bool, null,
-    // List<string>, string[], and List<Dictionary<string, object>> (used by BossEscort).
+    // List<string>, string[], and lists or arrays of Dictionary<string, object> (used by BossEscort).
     private static void WriteJsonValue(Utf8JsonWriter writer, string key, object? value)
     {
         switch (value)
@@ -574,13 +577,13 @@ public class BSPSpawnService
                 foreach (var x in arr) writer.WriteStringValue(x);
                 writer.WriteEndArray();
                 break;
-            // This case must stay ahead of IEnumerable<object>. List<Dictionary<string, object>>
-            // also matches that interface through covariance and would otherwise be written as a
-            // list of ToString texts.
-            case IList<Dictionary<string, object>> nested:
+            // This case must stay ahead of IEnumerable<object>, which would write the entries as a
+            // list of ToString texts. Generated supports arrive as a List<Dictionary<string, object>>,
+            // a main preset's as an object[] of dictionaries.
+            case IEnumerable<object> nested when nested.All(x => x is Dictionary<string, object>):
                 // BossEscort / Supports entries are lists of dicts
                 writer.WriteStartArray(key);
-                foreach (var d in nested)
+                foreach (Dictionary<string, object> d in nested)
                 {
                     writer.WriteStartObject();
                     foreach (var kv in d) WriteJsonValue(writer, kv.Key, kv.Value);
@@ -640,9 +643,9 @@ public class BSPSpawnService
         if (val is List<string> strList) return strList;
         if (val is IList<string> ilist) return new List<string>(ilist);
         if (val is string single) return new List<string> { single };
-        // An object[] or List<object> keeps only its first element, while a JsonElement array
-        // keeps every item. An empty object[] falls to the last line and becomes its type name.
-        if (val is object[] arr && arr.Length > 0) return new List<string> { arr[0]?.ToString() ?? "normal" };
+        // An object[] keeps every item, as a JsonElement array does, while a List<object> keeps
+        // only its first element. An empty object[] falls to the last line and becomes its type name.
+        if (val is object[] arr && arr.Length > 0) return arr.Select(x => x?.ToString() ?? "normal").ToList();
         if (val is List<object> objlist && objlist.Count > 0) return new List<string> { objlist[0]?.ToString() ?? "normal" };
         if (val is JsonElement jje)
         {
@@ -1876,12 +1879,12 @@ public class BSPSpawnService
                 var cutoff = BSPJsonHelper.GetInt(settingsManager, $"globalOverrides.forceStopSpawnWaves.pmcs.timeInMinutes.{location}", int.MaxValue);
                 // The cutoff is configured in minutes, while wave Time is compared in seconds.
                 // Example: a cutoff of 10 removes waves whose Time is above 600.
-                if (time > cutoff * 60) initJson.RemoveAt(i);
+                if (time > (long)cutoff * 60) initJson.RemoveAt(i);
             }
             else if (bossName is "assault" or "marksman")
             {
                 var cutoff = BSPJsonHelper.GetInt(settingsManager, $"globalOverrides.forceStopSpawnWaves.scavs.timeInMinutes.{location}", int.MaxValue);
-                if (time > cutoff * 60) initJson.RemoveAt(i);
+                if (time > (long)cutoff * 60) initJson.RemoveAt(i);
             }
         }
     }

@@ -137,7 +137,7 @@ public class ClientItemsTests
     }
 
     [Fact]
-    public async Task ForceStopCutsWavesPastTheMapsCutOff()
+    public async Task ForceStopCutsWavesOnlyPastAMapsCutOff()
     {
         using var settings = new EditedFile(SettingsManager, node =>
         {
@@ -151,6 +151,9 @@ public class ClientItemsTests
             .Where(wave => wave.BossName is BSPConstants.BotBear or BSPConstants.BotUsec or BSPConstants.BotScav).ToList();
         Assert.NotEmpty(pmcsAndScavs);
         Assert.All(pmcsAndScavs, wave => Assert.InRange(wave.Time, -1, 300));
+        var streets = server.Locations()["tarkovstreets"].Base.BossLocationSpawn;
+        Assert.Contains(streets, wave => wave.BossName == BSPConstants.BotBear && wave.Time > 300);
+        Assert.Contains(streets, wave => wave.BossName == BSPConstants.BotScav && wave.Time > 300);
     }
 
     [Fact]
@@ -167,6 +170,10 @@ public class ClientItemsTests
         var total = log.GetProperty("total").EnumerateObject().Sum(kind => kind.Value.GetInt32());
         Assert.Equal(server.Locations()["bigmap"].Base.BossLocationSpawn.Count, total);
         Assert.Equal(total, log.GetProperty("spawnWaves").GetArrayLength());
+        Assert.Equal(server.Config<BotConfig>().MaxBotCap["bigmap"], log.GetProperty("maxBotCap").GetInt32());
+        // The shipped customs main preset gives the knight supports.
+        var knight = log.GetProperty("spawnWaves").EnumerateArray().Single(wave => wave.GetProperty("BossName").GetString() == BSPConstants.BotKnight);
+        Assert.Equal(BSPConstants.BotBigpipe, knight.GetProperty("Supports")[0].GetProperty("BossEscortType").GetString());
     }
 
     [Fact]
@@ -181,6 +188,8 @@ public class ClientItemsTests
         Assert.DoesNotContain(sandboxHigh.BossLocationSpawn, wave => wave.BossName == BSPConstants.BotKollontay);
         Assert.NotEmpty(sandboxHigh.BossLocationSpawn);
         Assert.Equal(sandbox.BossLocationSpawn.Select(wave => (wave.BossName, wave.Time)), sandboxHigh.BossLocationSpawn.Select(wave => (wave.BossName, wave.Time)));
+        var knight = server.Locations()["bigmap"].Base.BossLocationSpawn.Single(wave => wave.BossName == BSPConstants.BotKnight);
+        Assert.Equal(["normal", "hard"], knight.Supports[0].BossEscortDifficult);
         // A map left out of locations.json loses its waves and gets none.
         Assert.Empty(server.Locations()["woods"].Base.BossLocationSpawn);
     }
