@@ -8,7 +8,6 @@ namespace BetterSpawnsPlus.Server.Tests;
 public class ClientItemsTests
 {
     private const string CustomsGenerator = "db/locations/customs/spawnGenerator/presets/default.json";
-    private const string SettingsManager = "config/settingsManager.json";
 
     private static async Task<StandInServer> RequestItemsAsync()
     {
@@ -32,7 +31,7 @@ public class ClientItemsTests
     [Fact]
     public async Task AppliesRaidSettings()
     {
-        using var raids = new EditedFile("config/settings_LikeLiveTarkov/raids.json", node => node["airdrops"]!["chance"]!["customs"] = 40);
+        using var raids = new EditedFile(TestServer.Raids, node => node["airdrops"]!["chance"]!["customs"] = 40);
         using var server = await RequestItemsAsync();
 
         Assert.InRange(server.Config<BotConfig>().MaxBotCap["bigmap"], 24, 26);
@@ -122,7 +121,7 @@ public class ClientItemsTests
     [Fact]
     public async Task GlobalOverridesChangeChanceAndDifficulty()
     {
-        using var settings = new EditedFile(SettingsManager, node =>
+        using var settings = new EditedFile(TestServer.SettingsManager, node =>
         {
             EnableOverride(node, "spawnWaveChanceMultiplier")["bosses"] = 2;
             node["globalOverrides"]!["forceBotDifficulty"]!["scavs"] = JsonNode.Parse("""{"enabled": true, "difficulty": "impossible"}""");
@@ -139,7 +138,7 @@ public class ClientItemsTests
     [Fact]
     public async Task ForceStopCutsWavesOnlyPastAMapsCutOff()
     {
-        using var settings = new EditedFile(SettingsManager, node =>
+        using var settings = new EditedFile(TestServer.SettingsManager, node =>
         {
             var forceStop = EnableOverride(node, "forceStopSpawnWaves");
             forceStop["pmcs"]!["timeInMinutes"]!["customs"] = 5;

@@ -1,14 +1,11 @@
 using Microsoft.Extensions.DependencyInjection;
-using SPTarkov.Server;
 
 namespace BetterSpawnsPlus.Server.Tests;
 
 public class ConfigStoreTests
 {
-    private const string SettingsManager = "config/settingsManager.json";
-
     private static BSPConfigStore CreateStore()
-        => new StandInServer(typeof(BSPConfigStore).Assembly).Services.CreateScope().ServiceProvider.GetRequiredService<BSPConfigStore>();
+        => TestServer.Create().Services.CreateScope().ServiceProvider.GetRequiredService<BSPConfigStore>();
 
     [Fact]
     public void LoadsShippedSettingsAndPresets()
@@ -35,7 +32,7 @@ public class ConfigStoreTests
     public void MissingOrBrokenSettingsManagerLeavesModOff(string? content)
     {
         using var console = new ConsoleCapture();
-        using var edit = new EditedFile(SettingsManager, content);
+        using var edit = new EditedFile(TestServer.SettingsManager, content);
         using var store = CreateStore();
 
         Assert.False(store.IsLoaded);
@@ -47,7 +44,7 @@ public class ConfigStoreTests
     public void ReloadReadsEditedFiles()
     {
         using var store = CreateStore();
-        using var edit = new EditedFile(SettingsManager, node => node["modEnabled"] = false);
+        using var edit = new EditedFile(TestServer.SettingsManager, node => node["modEnabled"] = false);
 
         store.Reload();
 

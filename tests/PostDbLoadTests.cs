@@ -5,7 +5,6 @@ namespace BetterSpawnsPlus.Server.Tests;
 public class PostDbLoadTests
 {
     private const string Bots = "config/settings_LikeLiveTarkov/bots.json";
-    private const string Raids = "config/settings_LikeLiveTarkov/raids.json";
 
     [Theory]
     [InlineData(30, 5, 30, 5)]
@@ -29,7 +28,7 @@ public class PostDbLoadTests
     [Fact]
     public async Task OnLoadChangesExtractions()
     {
-        using var raids = new EditedFile(Raids, node =>
+        using var raids = new EditedFile(TestServer.Raids, node =>
         {
             node["extractions"]!["openAllRegardlessOfSpawnSide"] = true;
             node["extractions"]!["removeRestrictions"] = true;

@@ -53,7 +53,7 @@ public class RouteTests
     [Fact]
     public async Task ModOffPassesOutputThroughAndLeavesTheDatabase()
     {
-        using var settings = new EditedFile("config/settingsManager.json", node => node["modEnabled"] = false);
+        using var settings = new EditedFile(TestServer.SettingsManager, node => node["modEnabled"] = false);
         using var server = await TestServer.StartAsync();
 
         var response = await server.HandleRequest("/client/items");

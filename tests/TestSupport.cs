@@ -53,9 +53,14 @@ public sealed class ConsoleCapture : IDisposable
 /// <summary>Starts the stand-in server with the mod, as its program does, and reads its state.</summary>
 public static class TestServer
 {
+    public const string SettingsManager = "config/settingsManager.json";
+    public const string Raids = "config/settings_LikeLiveTarkov/raids.json";
+
+    public static StandInServer Create() => new(typeof(BSPConfigStore).Assembly);
+
     public static async Task<StandInServer> StartAsync()
     {
-        var server = new StandInServer(typeof(BSPConfigStore).Assembly);
+        var server = Create();
         await server.StartAsync();
         return server;
     }
