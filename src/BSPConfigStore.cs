@@ -80,8 +80,8 @@ public class BSPConfigStore : IDisposable
 
     public void Reload()
     {
-        // Old documents are disposed before new ones load; between these two calls every property
-        // still points at disposed documents.
+        // Old documents are disposed and dropped before new ones load, so a failed load leaves
+        // every property empty rather than pointing at disposed documents.
         DisposeAll();
         LoadAll();
         IsLoaded = SettingsManager != null;
@@ -98,7 +98,7 @@ public class BSPConfigStore : IDisposable
     {
         SettingsManager = LoadJson(Path.Combine(ConfigRoot, "settingsManager.json"));
         // Without the manager file the settings folder is unknown, so nothing else is loaded and
-        // the other documents keep whatever they held before.
+        // the other documents stay empty.
         if (SettingsManager == null)
         {
             _logger.Error("BSP: Failed to load settingsManager.json");
@@ -209,10 +209,12 @@ public class BSPConfigStore : IDisposable
         SettingsRaids?.Dispose();
         SettingsTraders?.Dispose();
         InitJson?.Dispose();
+        SettingsManager = SettingsBots = SettingsHideout = SettingsItems = SettingsLocations = SettingsLoot
+            = SettingsPlayer = SettingsRaids = SettingsTraders = InitJson = null;
 
-        // Disposes presets from the previous load; the dictionaries themselves are replaced on the
-        // next load.
+        // Disposes presets from the previous load and leaves empty tables until the next load.
         foreach (var doc in SpawnGeneratorPresets.Values) doc?.Dispose();
         foreach (var doc in MainPresets.Values) doc?.Dispose();
+        SpawnGeneratorPresets = MainPresets = new Dictionary<string, JsonDocument>(StringComparer.OrdinalIgnoreCase);
     }
 }

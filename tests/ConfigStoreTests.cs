@@ -51,4 +51,17 @@ public class ConfigStoreTests
         Assert.True(store.IsLoaded);
         Assert.False(store.ModEnabled);
     }
+
+    [Fact]
+    public void FailedReloadDropsTheOldDocuments()
+    {
+        using var store = CreateStore();
+        using var edit = new EditedFile(TestServer.SettingsManager, (string?)null);
+
+        store.Reload();
+
+        Assert.False(store.IsLoaded);
+        Assert.Null(store.SettingsBots);
+        Assert.Empty(store.MainPresets);
+    }
 }
