@@ -76,7 +76,7 @@ namespace BetterSpawnsPlus.Server
                 var closed = typeof(System.Collections.Generic.List<>).MakeGenericType(elementType);
                 instance = (IList)Activator.CreateInstance(closed);
             }
-            else if (typeof(IList).IsAssignableFrom(listType))
+            else if (typeof(IList).IsAssignableFrom(listType) && listType.GetConstructor(Type.EmptyTypes) is not null)
             {
                 instance = Activator.CreateInstance(listType) as IList;
             }
