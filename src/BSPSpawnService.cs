@@ -265,7 +265,7 @@ public class BSPSpawnService
         object? locations,
         string location)
     {
-        var initJson = new List<Dictionary<string, object>>();
+        var spawns = new List<Dictionary<string, object>>();
 
         // Clear existing spawns for this location
         ClearLocationSpawns(locations, location);
@@ -319,15 +319,15 @@ public class BSPSpawnService
                             sgPresetName = presetName;
 
                             // Generate each bot type from preset
-                            TryCatch(() => GeneratePmcs(initJson, location, preset), $"SG pmcs [{presetName}]");
-                            TryCatch(() => GenerateScavs(initJson, location, preset), $"SG scavs [{presetName}]");
-                            TryCatch(() => GenerateSniperScavs(initJson, location, preset), $"SG sniperScavs [{presetName}]");
-                            TryCatch(() => GenerateBosses(initJson, location, preset), $"SG bosses [{presetName}]");
-                            TryCatch(() => GenerateCultists(initJson, location, preset), $"SG cultists [{presetName}]");
-                            TryCatch(() => GenerateBloodhounds(initJson, location, preset), $"SG bloodhounds [{presetName}]");
-                            TryCatch(() => GenerateRaiders(initJson, location, preset), $"SG raiders [{presetName}]");
-                            TryCatch(() => GenerateRogues(initJson, location, preset), $"SG rogues [{presetName}]");
-                            TryCatch(() => GenerateWeirdScavs(initJson, location, preset), $"SG weirdScavs [{presetName}]");
+                            TryCatch(() => GeneratePmcs(spawns, location, preset), $"SG pmcs [{presetName}]");
+                            TryCatch(() => GenerateScavs(spawns, location, preset), $"SG scavs [{presetName}]");
+                            TryCatch(() => GenerateSniperScavs(spawns, location, preset), $"SG sniperScavs [{presetName}]");
+                            TryCatch(() => GenerateBosses(spawns, location, preset), $"SG bosses [{presetName}]");
+                            TryCatch(() => GenerateCultists(spawns, location, preset), $"SG cultists [{presetName}]");
+                            TryCatch(() => GenerateBloodhounds(spawns, location, preset), $"SG bloodhounds [{presetName}]");
+                            TryCatch(() => GenerateRaiders(spawns, location, preset), $"SG raiders [{presetName}]");
+                            TryCatch(() => GenerateRogues(spawns, location, preset), $"SG rogues [{presetName}]");
+                            TryCatch(() => GenerateWeirdScavs(spawns, location, preset), $"SG weirdScavs [{presetName}]");
                         }
                     }
                     else
@@ -344,7 +344,7 @@ public class BSPSpawnService
         {
             try
             {
-                MainSpawnSystem(initJson, location, settingsLocations, countRandomChanceToDisableMainPreset, ref mainPresetName);
+                MainSpawnSystem(spawns, location, settingsLocations, countRandomChanceToDisableMainPreset, ref mainPresetName);
             }
             catch (Exception e)
             {
@@ -355,13 +355,13 @@ public class BSPSpawnService
         // Global overrides (run before normalization, while the raw values are still in place)
         if (BSPJsonHelper.GetBool(settingsManager, "globalOverrides.enabled"))
         {
-            TryCatch(() => ForceStopSpawnWaves(settingsManager, initJson, location), "forceStopSpawnWaves");
-            TryCatch(() => SpawnWaveChanceMultiplier(settingsManager, initJson), "spawnWaveChanceMultiplier");
-            TryCatch(() => ForceBotChanceDifficultyOverrides(settingsManager, initJson), "forceBotChanceDifficultyOverrides");
+            TryCatch(() => ForceStopSpawnWaves(settingsManager, spawns, location), "forceStopSpawnWaves");
+            TryCatch(() => SpawnWaveChanceMultiplier(settingsManager, spawns), "spawnWaveChanceMultiplier");
+            TryCatch(() => ForceBotChanceDifficultyOverrides(settingsManager, spawns), "forceBotChanceDifficultyOverrides");
         }
 
         // Sort by time
-        initJson.Sort((a, b) =>
+        spawns.Sort((a, b) =>
         {
             // A missing or non-int Time sorts as 0. List.Sort is not stable, so waves with equal
             // times may change their relative order.
@@ -372,24 +372,24 @@ public class BSPSpawnService
 
         // Logs (runs after Global overrides so the logged Chance reflects the
         // possibly-overridden values, matching what actually gets injected below).
-        TryCatch(() => WriteLocationLogs(location, initJson, sgPresetName, mainPresetName, locations), $"writing logs for {location}");
+        TryCatch(() => WriteLocationLogs(location, spawns, sgPresetName, mainPresetName, locations), $"writing logs for {location}");
 
         // Summary log
         var summary = new Dictionary<string, int>();
-        foreach (var w in initJson)
+        foreach (var w in spawns)
         {
             var name = w.TryGetValue("BossName", out var n) ? n?.ToString() ?? "unknown" : "unknown";
             summary[name] = summary.GetValueOrDefault(name) + 1;
         }
         var summaryStr = string.Join(", ", summary.Select(kv => $"{kv.Key}:{kv.Value}"));
-        _logger.Info($"BSP: [{location}] SG={sgPresetName}, Main={mainPresetName}, Waves={initJson.Count} ({summaryStr})");
+        _logger.Info($"BSP: [{location}] SG={sgPresetName}, Main={mainPresetName}, Waves={spawns.Count} ({summaryStr})");
 
         // Normalize: flatten fields that C# properties expect as single strings
         // JSON presets may provide arrays for BossDifficult (weighted selection)
-        NormalizeSpawnData(initJson);
+        NormalizeSpawnData(spawns);
 
         // Inject generated spawns into all variants of the location in the DB (e.g. sandbox + sandbox_high)
-        InjectSpawnsToDatabase(locations, location, initJson);
+        InjectSpawnsToDatabase(locations, location, spawns);
     }
 
     private void ClearLocationSpawns(object? locations, string location)
@@ -434,7 +434,7 @@ public class BSPSpawnService
 
     private void WriteLocationLogs(
         string location,
-        List<Dictionary<string, object>> initJson,
+        List<Dictionary<string, object>> spawns,
         string sgPresetName,
         string mainPresetName,
         object? locations)
@@ -451,7 +451,7 @@ public class BSPSpawnService
         int cultist = 0, raider = 0, rogue = 0, bloodhound = 0, weirdScav = 0;
 
         // Tally by BossName
-        foreach (var wave in initJson)
+        foreach (var wave in spawns)
         {
             var bossName = wave.TryGetValue("BossName", out var bn) ? bn?.ToString() ?? "" : "";
             switch (bossName)
@@ -523,7 +523,7 @@ public class BSPSpawnService
         writer.WriteEndObject();
 
         writer.WriteStartArray("spawnWaves");
-        foreach (var wave in initJson)
+        foreach (var wave in spawns)
         {
             writer.WriteStartObject();
             foreach (var kv in wave)
@@ -1399,7 +1399,7 @@ public class BSPSpawnService
     // =======================================================
 
     private void GenerateGenericBots(
-        List<Dictionary<string, object>> initJson,
+        List<Dictionary<string, object>> spawns,
         string location,
         JsonElement preset,
         string botCategory,
@@ -1474,7 +1474,7 @@ public class BSPSpawnService
             // escort type.
             var supportType = escortType ?? bossNameType;
 
-            initJson.Add(BSPHelpers.GenerateBot(bossNameType, randomChance, zone, diff, supportType, amount, spawnDelay + currentMs, null));
+            spawns.Add(BSPHelpers.GenerateBot(bossNameType, randomChance, zone, diff, supportType, amount, spawnDelay + currentMs, null));
 
             // interval counts waves at the current time step. Reaching wavesPerInterval advances
             // the time and restarts the count. Initial waves never increment it, so they all share
@@ -1487,49 +1487,49 @@ public class BSPSpawnService
         }
     }
 
-    private void GeneratePmcs(List<Dictionary<string, object>> initJson, string location, JsonElement preset)
+    private void GeneratePmcs(List<Dictionary<string, object>> spawns, string location, JsonElement preset)
     {
-        GenerateGenericBots(initJson, location, preset, "pmcs.bear", "pmcBEAR");
-        GenerateGenericBots(initJson, location, preset, "pmcs.usec", "pmcUSEC");
+        GenerateGenericBots(spawns, location, preset, "pmcs.bear", "pmcBEAR");
+        GenerateGenericBots(spawns, location, preset, "pmcs.usec", "pmcUSEC");
     }
 
-    private void GenerateScavs(List<Dictionary<string, object>> initJson, string location, JsonElement preset)
+    private void GenerateScavs(List<Dictionary<string, object>> spawns, string location, JsonElement preset)
     {
-        GenerateGenericBots(initJson, location, preset, "scavs", "assault");
+        GenerateGenericBots(spawns, location, preset, "scavs", "assault");
     }
 
-    private void GenerateSniperScavs(List<Dictionary<string, object>> initJson, string location, JsonElement preset)
+    private void GenerateSniperScavs(List<Dictionary<string, object>> spawns, string location, JsonElement preset)
     {
-        GenerateGenericBots(initJson, location, preset, "sniperScavs", "marksman");
+        GenerateGenericBots(spawns, location, preset, "sniperScavs", "marksman");
     }
 
-    private void GenerateRaiders(List<Dictionary<string, object>> initJson, string location, JsonElement preset)
+    private void GenerateRaiders(List<Dictionary<string, object>> spawns, string location, JsonElement preset)
     {
-        GenerateGenericBots(initJson, location, preset, "raiders", "pmcBot");
+        GenerateGenericBots(spawns, location, preset, "raiders", "pmcBot");
     }
 
-    private void GenerateRogues(List<Dictionary<string, object>> initJson, string location, JsonElement preset)
+    private void GenerateRogues(List<Dictionary<string, object>> spawns, string location, JsonElement preset)
     {
-        GenerateGenericBots(initJson, location, preset, "rogues", "exUsec");
+        GenerateGenericBots(spawns, location, preset, "rogues", "exUsec");
     }
 
-    private void GenerateBloodhounds(List<Dictionary<string, object>> initJson, string location, JsonElement preset)
+    private void GenerateBloodhounds(List<Dictionary<string, object>> spawns, string location, JsonElement preset)
     {
-        GenerateGenericBots(initJson, location, preset, "bloodhounds", "arenaFighterEvent");
+        GenerateGenericBots(spawns, location, preset, "bloodhounds", "arenaFighterEvent");
     }
 
-    private void GenerateWeirdScavs(List<Dictionary<string, object>> initJson, string location, JsonElement preset)
+    private void GenerateWeirdScavs(List<Dictionary<string, object>> spawns, string location, JsonElement preset)
     {
-        GenerateGenericBots(initJson, location, preset, "weirdScavs", "crazyAssaultEvent");
+        GenerateGenericBots(spawns, location, preset, "weirdScavs", "crazyAssaultEvent");
     }
 
-    private void GenerateCultists(List<Dictionary<string, object>> initJson, string location, JsonElement preset)
+    private void GenerateCultists(List<Dictionary<string, object>> spawns, string location, JsonElement preset)
     {
         // Cultist waves use sectantPriest as BossName with sectantWarrior escorts.
-        GenerateGenericBots(initJson, location, preset, "cultists", "sectantPriest", "sectantWarrior");
+        GenerateGenericBots(spawns, location, preset, "cultists", "sectantPriest", "sectantWarrior");
     }
 
-    private void GenerateBosses(List<Dictionary<string, object>> initJson, string location, JsonElement preset)
+    private void GenerateBosses(List<Dictionary<string, object>> spawns, string location, JsonElement preset)
     {
         var bossData = BSPJsonHelper.GetElement(preset, $"{location}.bosses");
         if (bossData == null) return;
@@ -1586,7 +1586,7 @@ public class BSPSpawnService
             ResolveBossTypeAndSupports(bossType, location, onlyVanillaZones, ref zone, ref randomChance,
                 out var bossName, out var supportType, out var supportAmount, out var supports);
 
-            initJson.Add(BSPHelpers.GenerateBot(bossName, randomChance, zone, diff, supportType, supportAmount, spawnDelay + currentMs, supports));
+            spawns.Add(BSPHelpers.GenerateBot(bossName, randomChance, zone, diff, supportType, supportAmount, spawnDelay + currentMs, supports));
 
             if (interval == wavesPerInterval)
             {
@@ -1718,7 +1718,7 @@ public class BSPSpawnService
     }
 
     private void MainSpawnSystem(
-        List<Dictionary<string, object>> initJson,
+        List<Dictionary<string, object>> spawns,
         string location,
         JsonElement settingsLocations,
         int countRandomChanceToDisableMainPreset,
@@ -1823,16 +1823,16 @@ public class BSPSpawnService
                 if (!waveDict.ContainsKey("ShowOnTarkovMap")) waveDict["ShowOnTarkovMap"] = false;
                 if (!waveDict.ContainsKey("ShowOnTarkovMapPvE")) waveDict["ShowOnTarkovMapPvE"] = false;
 
-                initJson.Add(waveDict);
+                spawns.Add(waveDict);
             }
         }
     }
 
-    private void SpawnWaveChanceMultiplier(JsonElement settingsManager, List<Dictionary<string, object>> initJson)
+    private void SpawnWaveChanceMultiplier(JsonElement settingsManager, List<Dictionary<string, object>> spawns)
     {
         if (!BSPJsonHelper.GetBool(settingsManager, "globalOverrides.spawnWaveChanceMultiplier.enabled")) return;
 
-        foreach (var wave in initJson)
+        foreach (var wave in spawns)
         {
             // Waves without a string BossName or without a BossChance are left unchanged.
             if (!wave.TryGetValue("BossName", out var bn) || bn is not string bossName) continue;
@@ -1860,15 +1860,15 @@ public class BSPSpawnService
         }
     }
 
-    private void ForceStopSpawnWaves(JsonElement settingsManager, List<Dictionary<string, object>> initJson, string location)
+    private void ForceStopSpawnWaves(JsonElement settingsManager, List<Dictionary<string, object>> spawns, string location)
     {
         if (!BSPJsonHelper.GetBool(settingsManager, "globalOverrides.forceStopSpawnWaves.enabled")) return;
 
         // The list is walked backwards so that RemoveAt does not shift entries that have not been
         // visited yet.
-        for (var i = initJson.Count - 1; i >= 0; i--)
+        for (var i = spawns.Count - 1; i >= 0; i--)
         {
-            var wave = initJson[i];
+            var wave = spawns[i];
             if (!wave.TryGetValue("BossName", out var bn) || bn is not string bossName) continue;
             if (!wave.TryGetValue("Time", out var timeVal)) continue;
 
@@ -1879,19 +1879,19 @@ public class BSPSpawnService
                 var cutoff = BSPJsonHelper.GetInt(settingsManager, $"globalOverrides.forceStopSpawnWaves.pmcs.timeInMinutes.{location}", int.MaxValue);
                 // The cutoff is configured in minutes, while wave Time is compared in seconds.
                 // Example: a cutoff of 10 removes waves whose Time is above 600.
-                if (time > (long)cutoff * 60) initJson.RemoveAt(i);
+                if (time > (long)cutoff * 60) spawns.RemoveAt(i);
             }
             else if (bossName is "assault" or "marksman")
             {
                 var cutoff = BSPJsonHelper.GetInt(settingsManager, $"globalOverrides.forceStopSpawnWaves.scavs.timeInMinutes.{location}", int.MaxValue);
-                if (time > (long)cutoff * 60) initJson.RemoveAt(i);
+                if (time > (long)cutoff * 60) spawns.RemoveAt(i);
             }
         }
     }
 
-    private void ForceBotChanceDifficultyOverrides(JsonElement settingsManager, List<Dictionary<string, object>> initJson)
+    private void ForceBotChanceDifficultyOverrides(JsonElement settingsManager, List<Dictionary<string, object>> spawns)
     {
-        foreach (var wave in initJson)
+        foreach (var wave in spawns)
         {
             if (!wave.TryGetValue("BossName", out var bn) || bn is not string bossName) continue;
 
