@@ -71,14 +71,14 @@ public class BSPSpawnService
             var pmcConfig = _configServer.GetConfig<PmcConfig>();
             var locationConfig = _configServer.GetConfig<LocationConfig>();
 
-            // 1. Bot brain types
+            // Bot brain types
             if (settingsBots.HasValue && BSPJsonHelper.GetBool(settingsBots.Value, "enabled"))
             {
                 // Each step runs in its own TryCatch so that one failure does not stop the others.
                 TryCatch(() => ApplyBotBrainTypes(settingsBots.Value, botConfig, pmcConfig), "bots brain types");
             }
 
-            // 2. Raid settings (max bots, raid timer, airdrops)
+            // Raid settings (max bots, raid timer, airdrops)
             if (settingsRaids.HasValue && BSPJsonHelper.GetBool(settingsRaids.Value, "enabled"))
             {
                 TryCatch(() => ApplyRaidMaxBots(settingsRaids.Value, botConfig), "raid max bots");
@@ -86,7 +86,7 @@ public class BSPSpawnService
                 TryCatch(() => ApplyRaidAirdrops(settingsRaids.Value, locations), "raid airdrops");
             }
 
-            // 3. Location spawns
+            // Location spawns
             if (settingsLocations.HasValue && BSPJsonHelper.GetBool(settingsLocations.Value, "enabled"))
             {
                 // Vanilla spawn patching is turned off first, so it does not alter the generated
@@ -125,7 +125,7 @@ public class BSPSpawnService
 
             var pmcConfig = _configServer.GetConfig<PmcConfig>();
 
-            // 4. PMC settings (hostility, levels)
+            // PMC settings (hostility, levels)
             if (_configStore.SettingsBots != null)
             {
                 var settingsBots = _configStore.SettingsBots.RootElement;
@@ -136,7 +136,7 @@ public class BSPSpawnService
                 }
             }
 
-            // 5. Raid settings (extractions)
+            // Raid settings (extractions)
             if (_configStore.SettingsRaids != null)
             {
                 var settingsRaids = _configStore.SettingsRaids.RootElement;
@@ -146,7 +146,7 @@ public class BSPSpawnService
                 }
             }
 
-            _logger.Success($"BSP: Mod BetterSpawnsPlus enabled");
+            _logger.Success("BSP: Mod BetterSpawnsPlus enabled");
             _logger.Success($"BSP: Loaded settings from \"{_configStore.SettingsFolder}\" folder");
         }
         catch (Exception e)
@@ -647,17 +647,17 @@ public class BSPSpawnService
         // only its first element. An empty object[] falls to the last line and becomes its type name.
         if (val is object[] arr && arr.Length > 0) return arr.Select(x => x?.ToString() ?? "normal").ToList();
         if (val is List<object> objlist && objlist.Count > 0) return new List<string> { objlist[0]?.ToString() ?? "normal" };
-        if (val is JsonElement jje)
+        if (val is JsonElement je)
         {
-            if (jje.ValueKind == JsonValueKind.Array)
+            if (je.ValueKind == JsonValueKind.Array)
             {
                 var items = new List<string>();
                 // A non-string array element makes GetString throw, and that exception reaches the
                 // caller.
-                foreach (var el in jje.EnumerateArray()) items.Add(el.GetString() ?? "normal");
+                foreach (var el in je.EnumerateArray()) items.Add(el.GetString() ?? "normal");
                 return items.Count > 0 ? items : new List<string> { "normal" };
             }
-            if (jje.ValueKind == JsonValueKind.String) return new List<string> { jje.GetString() ?? "normal" };
+            if (je.ValueKind == JsonValueKind.String) return new List<string> { je.GetString() ?? "normal" };
         }
         return new List<string> { val?.ToString() ?? "normal" };
     }
@@ -773,7 +773,7 @@ public class BSPSpawnService
                     var listType = typeof(List<>).MakeGenericType(new[] { innerType });
                     var emptyList = Activator.CreateInstance(listType);
                     // Prefer a (List<T> value, T defaultValue) constructor, then single-list variants
-                    var defaultVal = innerType == typeof(string) ? (object)"" : Activator.CreateInstance(innerType);
+                    var defaultVal = innerType == typeof(string) ? "" : Activator.CreateInstance(innerType);
                     // The two-argument ListOrT constructor is preferred, with "" as the default
                     // for string and default(T) for other types.
                     var twoArgCtor = pt.GetConstructor(new[] { listType, innerType });
@@ -804,8 +804,8 @@ public class BSPSpawnService
         // String — use known per-property defaults
         if (pt == typeof(string))
         {
-            var sdv = GetDefaultStringValue(prop.Name);
-            if (sdv != null) { prop.SetValue(obj, sdv); return; }
+            var defaultString = GetDefaultStringValue(prop.Name);
+            if (defaultString != null) { prop.SetValue(obj, defaultString); return; }
         }
 
         // Reference types fall back to null
@@ -844,7 +844,7 @@ public class BSPSpawnService
                                 var innerType = pt.GetGenericArguments()[0];
                                 var listType = typeof(List<>).MakeGenericType(new[] { innerType });
                                 var emptyList = Activator.CreateInstance(listType);
-                                var defaultVal = innerType == typeof(string) ? (object)"" : Activator.CreateInstance(innerType);
+                                var defaultVal = innerType == typeof(string) ? "" : Activator.CreateInstance(innerType);
 
                                 // Try 2-arg (List<T> value, T defaultValue) first, then 1-arg variants as last resort.
                                 var twoArgCtor = pt.GetConstructor(new[] { listType, innerType });
@@ -881,8 +881,8 @@ public class BSPSpawnService
                     }
                     if (pt == typeof(string))
                     {
-                        var sdv = GetDefaultStringValue(prop.Name);
-                        if (sdv != null) { prop.SetValue(obj, sdv); continue; }
+                        var defaultString = GetDefaultStringValue(prop.Name);
+                        if (defaultString != null) { prop.SetValue(obj, defaultString); continue; }
                     }
                     // Nullable value types get the default of their underlying type, for example 0
                     // for int? or false for bool?.
@@ -1075,7 +1075,7 @@ public class BSPSpawnService
             var ctorTwoArg = listOrTType.GetConstructor(new[] { innerListType, innerType });
             if (ctorTwoArg != null)
             {
-                var defaultVal = innerType == typeof(string) ? (object)"" : Activator.CreateInstance(innerType);
+                var defaultVal = innerType == typeof(string) ? "" : Activator.CreateInstance(innerType);
                 return ctorTwoArg.Invoke(new object[] { innerList, defaultVal });
             }
 
@@ -1127,7 +1127,7 @@ public class BSPSpawnService
                     {
                         var innerList = (IList)Activator.CreateInstance(innerListTypeCheck)!;
                         foreach (var item in innerItems) innerList.Add(item);
-                        var defaultVal = innerType == typeof(string) ? (object)"" : Activator.CreateInstance(innerType);
+                        var defaultVal = innerType == typeof(string) ? "" : Activator.CreateInstance(innerType);
                         return ctor.Invoke(new[] { innerList, defaultVal });
                     }
                 }
@@ -1255,28 +1255,28 @@ public class BSPSpawnService
     private object CreateArray(Type arrayType, object value)
     {
         var elementType = arrayType.GetElementType()!;
-        var items2 = new List<object>();
+        var items = new List<object>();
 
         if (value is IEnumerable<object> oList)
         {
             foreach (var item in oList)
-                if (item != null) items2.Add(ConvertToPropertyType(elementType, item)!);
+                if (item != null) items.Add(ConvertToPropertyType(elementType, item)!);
         }
         else if (value is object[] oArr)
         {
             foreach (var item in oArr)
-                if (item != null) items2.Add(ConvertToPropertyType(elementType, item)!);
+                if (item != null) items.Add(ConvertToPropertyType(elementType, item)!);
         }
         else
         {
             // A scalar becomes a one-element array.
-            items2.Add(ConvertToPropertyType(elementType, value)!);
+            items.Add(ConvertToPropertyType(elementType, value)!);
         }
 
         // Create a typed array
-        var typedArr = Array.CreateInstance(elementType, items2.Count);
-        for (var i = 0; i < items2.Count; i++)
-            typedArr.SetValue(items2[i], i);
+        var typedArr = Array.CreateInstance(elementType, items.Count);
+        for (var i = 0; i < items.Count; i++)
+            typedArr.SetValue(items[i], i);
 
         return typedArr;
     }
@@ -1340,10 +1340,8 @@ public class BSPSpawnService
                             var supportsProp = elementType.GetProperty("Supports", BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
                             if (supportsProp != null)
                             {
-                                var rawSupports = supportsProp.GetValue(wave);
                                 // Iterate the supports if they are enumerable
-                                IEnumerable? supportsList = rawSupports as IEnumerable;
-                                if (supportsList != null)
+                                if (supportsProp.GetValue(wave) is IEnumerable supportsList)
                                 {
                                     int suppIdx = 0;
                                     foreach (var sup in supportsList)
@@ -2093,9 +2091,8 @@ public class BSPSpawnService
         // Nothing is touched unless at least one extraction option is on.
         if (!openAll && !removeRestrictions && !allAlways) return;
 
-        foreach (var mapKeyVal in BSPReflection.EnumerateDictionary(locations))
+        foreach (var (mapKey, _) in BSPReflection.EnumerateDictionary(locations))
         {
-            var mapKey = mapKeyVal.key;
             // The "base" entry of the locations table is not a map.
             if (string.Equals(mapKey, "base", StringComparison.OrdinalIgnoreCase)) continue;
 
