@@ -10,7 +10,7 @@ public static class BSPHelpers
     /// <summary>
     /// Shared instance is thread-safe, so these static helpers can be called concurrently.
     /// </summary>
-    private static readonly System.Random _rng = System.Random.Shared;
+    private static readonly Random _rng = Random.Shared;
 
     /// <summary>
     /// Checks if an element has any non-zero numeric property or any other non-null property.
@@ -77,8 +77,6 @@ public static class BSPHelpers
     /// </summary>
     public static int GenerateRandomInteger(int min, int max)
     {
-        // int.MinValue can never be exceeded, so this line leaves min unchanged.
-        min = Math.Max(min, int.MinValue);
         // An inverted range collapses to min, for example (5, 2) always returns 5.
         max = Math.Max(max, min);
         // Adding one makes max inclusive; max equal to int.MaxValue overflows here.

@@ -61,11 +61,10 @@ namespace BetterSpawnsPlus.Server
             // Without a target type the clone has the source's runtime type, which must have a
             // parameterless constructor, or it falls back to an ArrayList.
             var resolvedType = targetType ?? source.GetType();
-            var list = CreateListInstance(resolvedType, source);
-            return list;
+            return CreateListInstance(resolvedType, source);
         }
 
-        public static IList CreateListInstance(Type listType, System.Collections.IEnumerable? seed = null)
+        public static IList CreateListInstance(Type listType, IEnumerable? seed = null)
         {
             IList? instance = null;
             // Generic interfaces such as IList<T> are replaced with List<T> of the same element
@@ -73,7 +72,7 @@ namespace BetterSpawnsPlus.Server
             if (listType.IsInterface && listType.IsGenericType)
             {
                 var elementType = listType.GetGenericArguments().FirstOrDefault() ?? typeof(object);
-                var closed = typeof(System.Collections.Generic.List<>).MakeGenericType(elementType);
+                var closed = typeof(List<>).MakeGenericType(elementType);
                 instance = (IList)Activator.CreateInstance(closed);
             }
             else if (typeof(IList).IsAssignableFrom(listType) && listType.GetConstructor(Type.EmptyTypes) is not null)
@@ -100,9 +99,9 @@ namespace BetterSpawnsPlus.Server
         {
             if (source is null) yield break;
 
-            if (source is System.Collections.IDictionary dictionary)
+            if (source is IDictionary dictionary)
             {
-                foreach (System.Collections.DictionaryEntry entry in dictionary)
+                foreach (DictionaryEntry entry in dictionary)
                 {
                     if (entry.Key is null) continue;
                     yield return (entry.Key.ToString() ?? string.Empty, entry.Value);
@@ -111,7 +110,7 @@ namespace BetterSpawnsPlus.Server
             }
 
             // Strings are excluded because they enumerate as characters, not as key/value entries.
-            if (source is System.Collections.IEnumerable enumerable && source.GetType() != typeof(string))
+            if (source is IEnumerable enumerable && source.GetType() != typeof(string))
             {
                 var found = false;
                 foreach (var entry in enumerable)
@@ -164,7 +163,7 @@ namespace BetterSpawnsPlus.Server
                 && value is IEnumerable<string> hs)
                 return new HashSet<string>(hs);
 
-            if (value is System.Collections.IEnumerable enumerable && value is not string)
+            if (value is IEnumerable enumerable && value is not string)
             {
                 if (targetType.IsArray)
                 {
@@ -192,21 +191,17 @@ namespace BetterSpawnsPlus.Server
                 if (targetType.IsGenericType && targetType.Name.StartsWith("ListOrT"))
                 {
                     var elementType = targetType.GetGenericArguments().FirstOrDefault() ?? typeof(object);
-                    var enumerableValue = value as System.Collections.IEnumerable;
-                    if (enumerableValue is not null && value is not string)
+                    var list = CreateListInstance(typeof(List<>).MakeGenericType(elementType));
+                    foreach (var item in enumerable)
                     {
-                        var list = CreateListInstance(typeof(List<>).MakeGenericType(elementType));
-                        foreach (var item in enumerableValue)
-                        {
-                            if (TryConvertElement(elementType, item, out var convertedItem))
-                                list.Add(convertedItem);
-                        }
-                        var constructor = targetType.GetConstructor([list.GetType(), elementType]);
-                        if (constructor is not null)
-                        {
-                            var defaultValue = elementType.IsValueType ? Activator.CreateInstance(elementType) : null;
-                            return constructor.Invoke([list, defaultValue]);
-                        }
+                        if (TryConvertElement(elementType, item, out var convertedItem))
+                            list.Add(convertedItem);
+                    }
+                    var constructor = targetType.GetConstructor([list.GetType(), elementType]);
+                    if (constructor is not null)
+                    {
+                        var defaultValue = elementType.IsValueType ? Activator.CreateInstance(elementType) : null;
+                        return constructor.Invoke([list, defaultValue]);
                     }
                     // Returning null here makes TrySetPropertyValue report failure when no
                     // matching constructor exists, rather than falling through to
@@ -233,7 +228,7 @@ namespace BetterSpawnsPlus.Server
                                 // Unlike the array branch, null elements are kept when the element
                                 // type is a reference type, because only the TryConvertElement
                                 // result is checked.
-                                foreach (var item in (System.Collections.IEnumerable)enumerable)
+                                foreach (var item in enumerable)
                                 {
                                     if (TryConvertElement(elementType, item, out var convertedItem))
                                         addMethod.Invoke(instance, [convertedItem]);
